@@ -23,13 +23,13 @@ namespace FlowRemoteClient
 
         private static char[] PGP_SECRET_KEY_PASSPHRASE = "PGP_PASSPHRASE_PLACEHOLDER".ToCharArray();
 
-        private string defaultDirectory;
-        private string licenseKey;
-        private string endpointUrl;
-        private string fileDownloadEndpointUrl;
+        protected string defaultDirectory;
+        protected string licenseKey;
+        protected string endpointUrl;
+        protected string fileDownloadEndpointUrl;
         private string authUserName;
         private string authPassword;
-        private PgpKeyPair pgpKeyPair;
+        protected PgpKeyPair pgpKeyPair;
         private EventLog eventLog;
 
         // Public: Readable/settable 
@@ -60,9 +60,10 @@ namespace FlowRemoteClient
         public void SetPgpKeyPair(string keyPair)
         {
             pgpKeyPair = EncryptionUtil.ReadPgpKeyPairFromString(keyPair, PGP_SECRET_KEY_PASSPHRASE);
+            this.PgpKeyPairText = keyPair;
         }
 
-        public void LoadConfigFromServer()
+        public virtual void LoadConfigFromServer()
         {
             StringBuilder request = new StringBuilder();
             request.Append("<GetConfig xmlns=\"http://www.vendor.example/remoteclient/\">");
@@ -114,7 +115,7 @@ namespace FlowRemoteClient
         /// Gets the semi-static URL to use (path and domain) when downloading files
         /// </summary>
         /// <returns>The semi-static URL which is independent of separate download requests</returns>
-        public string GetFileDownloadUrl()
+        public virtual string GetFileDownloadUrl()
         {
             LogDebugMessage("GetFileDownloadUrl()", "Start");
 
@@ -155,7 +156,7 @@ namespace FlowRemoteClient
             return result;
         }
 
-        public bool ReportError(int wizardId, int resultsetId, int exportconfigId, int errorCode, string errorMessage)
+        public virtual bool ReportError(int wizardId, int resultsetId, int exportconfigId, int errorCode, string errorMessage)
         {
             LogDebugMessage("ReportError()", "Start");
 
@@ -190,29 +191,14 @@ namespace FlowRemoteClient
         }
 
 
-        public bool Register()
+        public virtual bool Register()
         {
             LogDebugMessage("register()", "Start");
 
-            if (pgpKeyPair == null)
+            if (!this.PreparePgpKeyPair())
             {
-                pgpKeyPair = EncryptionUtil.CreatePgpKeyPair();
-                LogDebugMessage("register()", "Generated new key pair");
-
-                string identity = "flowRemote <" + this.authUserName + ">";
-                try
-                {
-                    this.PgpKeyPairText = EncryptionUtil.GetPgpKeyPairString(pgpKeyPair, identity, PGP_SECRET_KEY_PASSPHRASE);
-                }
-                catch (System.Exception e)
-                {
-                    log.Error("Error storing PGP key pair", e);
-                    this.ReportError(0, 0, 0, -1, "[register()] Error storing PGP key pair: " + e.Message + "\n" + e.StackTrace);
-                    return false;
-                }
+                return false;
             }
-
-            this.PgpPublicKeyText = EncryptionUtil.GetPgpPublicKeyString(pgpKeyPair.PublicKey);
 
             string publicKeyType = "PGP";
 
@@ -263,8 +249,35 @@ namespace FlowRemoteClient
             return this.Registered;
         }
 
+        /// <summary>
+        /// Creates the key pair unless one is set, and the public key text that registration sends
+        /// </summary>
+        protected bool PreparePgpKeyPair()
+        {
+            if (pgpKeyPair == null)
+            {
+                pgpKeyPair = EncryptionUtil.CreatePgpKeyPair();
+                LogDebugMessage("register()", "Generated new key pair");
 
-        public void Fetch()
+                string identity = "flowRemote <" + this.authUserName + ">";
+                try
+                {
+                    this.PgpKeyPairText = EncryptionUtil.GetPgpKeyPairString(pgpKeyPair, identity, PGP_SECRET_KEY_PASSPHRASE);
+                }
+                catch (System.Exception e)
+                {
+                    log.Error("Error storing PGP key pair", e);
+                    this.ReportError(0, 0, 0, -1, "[register()] Error storing PGP key pair: " + e.Message + "\n" + e.StackTrace);
+                    return false;
+                }
+            }
+
+            this.PgpPublicKeyText = EncryptionUtil.GetPgpPublicKeyString(pgpKeyPair.PublicKey);
+            return true;
+        }
+
+
+        public virtual void Fetch()
         {
             LogDebugMessage("fetch()", "Start");
             log.Info("Fetching resultsets...");
@@ -398,17 +411,7 @@ namespace FlowRemoteClient
 
                 this.ValidateFiles(storedFiles, hashCheck);
 
-                if (this.ExternalCommandAfterFetch != null)
-                {
-                    Process externalCommand = new Process();
-                    externalCommand.StartInfo.FileName = "cmd.exe";
-                    externalCommand.StartInfo.Arguments = "/c start " + this.ExternalCommandAfterFetch;
-                    externalCommand.StartInfo.UseShellExecute = false;
-                    externalCommand.StartInfo.RedirectStandardOutput = true;
-                    externalCommand.Start();
-                    string output = externalCommand.StandardOutput.ReadToEnd();
-                    externalCommand.WaitForExit();
-                }
+                this.RunExternalCommandAfterFetch();
             }
             catch (IOException ex)
             {
@@ -418,8 +421,23 @@ namespace FlowRemoteClient
             LogDebugMessage("fetch()", "End");
         }
 
+        protected void RunExternalCommandAfterFetch()
+        {
+            if (this.ExternalCommandAfterFetch != null)
+            {
+                Process externalCommand = new Process();
+                externalCommand.StartInfo.FileName = "cmd.exe";
+                externalCommand.StartInfo.Arguments = "/c start " + this.ExternalCommandAfterFetch;
+                externalCommand.StartInfo.UseShellExecute = false;
+                externalCommand.StartInfo.RedirectStandardOutput = true;
+                externalCommand.Start();
+                string output = externalCommand.StandardOutput.ReadToEnd();
+                externalCommand.WaitForExit();
+            }
+        }
 
-        private bool StoreFile(PgpPrivateKey pgpPrivateKey, string encryptionAlgorithm, int wizardId, int resultsetId, int exportconfigId, string dirName, string fileName, Stream content)
+
+        protected bool StoreFile(PgpPrivateKey pgpPrivateKey, string encryptionAlgorithm, int wizardId, int resultsetId, int exportconfigId, string dirName, string fileName, Stream content)
         {
             LogDebugMessage("storeFile()", "Start");
             LogDebugMessage("storeFile()", "dirName: " + dirName);
@@ -541,7 +559,7 @@ namespace FlowRemoteClient
         }
 
 
-        private class ResultsetFile
+        protected class ResultsetFile
         {
             public int WizardId { get; set; }
             public int ResultsetId { get; set; }
@@ -557,7 +575,7 @@ namespace FlowRemoteClient
             public string EncryptionKeyId { get; set; }
         }
 
-        private void ValidateFiles(List<ResultsetFile> files, bool hashCheck)
+        protected void ValidateFiles(List<ResultsetFile> files, bool hashCheck)
         {
             Dictionary<string, List<ResultsetFile>> failedFiles = new Dictionary<string, List<ResultsetFile>>();
 
@@ -702,7 +720,7 @@ namespace FlowRemoteClient
         /// <summary>
         /// Acknowledge that the client has stored the files to the drop directory locally (validation of hashes has been done)
         /// </summary>
-        private void Commit(string authUserName, string authPassword, int clientId, string resultsetKeys)
+        protected virtual void Commit(string authUserName, string authPassword, int clientId, string resultsetKeys)
         {
             LogDebugMessage("commit()", "Start");
 
@@ -804,7 +822,7 @@ namespace FlowRemoteClient
             }
         }
 
-        private void LogDebugMessage(string location, string message)
+        protected void LogDebugMessage(string location, string message)
         {
             if (this.Debug)
             {
