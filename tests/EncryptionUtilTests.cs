@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -11,7 +12,7 @@ using Xunit;
 namespace FlowRemoteClient.Tests
 {
     // The key pairs that registration makes and fetch reads back, and the decryption of fetched files.
-    public class EncryptionUtilTests
+    public class EncryptionUtilTests : IDisposable
     {
         static readonly PgpKeyPair keyPair = EncryptionUtil.CreatePgpKeyPair();
         static readonly byte[] data = Encoding.ASCII.GetBytes("a;b\n1;2\n");
@@ -53,6 +54,11 @@ namespace FlowRemoteClient.Tests
             Assert.False(File.Exists(folder + "result.csv"));
         }
 
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
         static Stream Encrypt(PgpPublicKey publicKey, bool armored, bool compressed)
         {
             MemoryStream buffer = new MemoryStream();
@@ -62,7 +68,7 @@ namespace FlowRemoteClient.Tests
             using (Stream encrypted = generator.Open(output, new byte[4096]))
             {
                 Stream packets = compressed ? new PgpCompressedDataGenerator(CompressionAlgorithmTag.Zip).Open(encrypted) : encrypted;
-                using (Stream literal = new PgpLiteralDataGenerator().Open(packets, PgpLiteralData.Binary, "result.csv", data.Length, System.DateTime.UtcNow))
+                using (Stream literal = new PgpLiteralDataGenerator().Open(packets, PgpLiteralData.Binary, "result.csv", data.Length, DateTime.UtcNow))
                 {
                     literal.Write(data, 0, data.Length);
                 }
