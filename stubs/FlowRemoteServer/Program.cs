@@ -38,6 +38,9 @@ namespace FlowRemoteServer
 
         static string dataFolder;
         static string baseUrl;
+        // Encrypted messages already sent, so that a file listed with its hash and downloaded later is
+        // the same bytes: keyed by the file, its write time and that of the public key.
+        static readonly Dictionary<string, byte[]> encryptedMessages = new Dictionary<string, byte[]>();
 
         class SoapFault : Exception
         {
@@ -143,7 +146,7 @@ namespace FlowRemoteServer
                     StringBuilder files = new StringBuilder();
                     foreach (string[] file in WaitingFiles())
                     {
-                        byte[] content = Content(file, client);
+                        byte[] content = Content(file);
                         files.Append(Element("file", null,
                             Value("wizardId", file[0]) + Value("resultsetId", file[1]) + Value("exportconfigId", file[2])
                             + Value("fileName", SentName(file[3])) + Value("directory", "")
@@ -188,7 +191,7 @@ namespace FlowRemoteServer
                     foreach (string[] file in WaitingFiles())
                     {
                         resultSets.Append(Element("a:ResultSet", null,
-                            Value("a:ContentHash", Hash(Content(file, client))) + Value("a:Directory", "")
+                            Value("a:ContentHash", Hash(Content(file))) + Value("a:Directory", "")
                             + Value("a:EncryptionAlgorithm", Encrypted ? "PGP" : "") + Value("a:ExportConfigId", file[2])
                             + Value("a:FileName", SentName(file[3])) + Value("a:ResultSetId", file[1]) + Value("a:WizardId", file[0])));
                     }
@@ -218,7 +221,7 @@ namespace FlowRemoteServer
                 context.Response.StatusCode = v1Credentials || v2Credentials ? 404 : 403;
                 return;
             }
-            byte[] content = Content(file, client);
+            byte[] content = Content(file);
             context.Response.ContentType = "application/octet-stream";
             context.Response.OutputStream.Write(content, 0, content.Length);
         }
@@ -253,12 +256,19 @@ namespace FlowRemoteServer
         }
 
         // The bytes sent for a file: as stored, or encrypted to the client's public key.
-        static byte[] Content(string[] file, Dictionary<string, string> client)
+        static byte[] Content(string[] file)
         {
-            byte[] data = File.ReadAllBytes(Path.Combine(dataFolder, "outbox", file[0], file[1], file[2], file[3]));
+            string path = Path.Combine(dataFolder, "outbox", file[0], file[1], file[2], file[3]);
+            byte[] data = File.ReadAllBytes(path);
             if (!Encrypted)
             {
                 return data;
+            }
+            string sentKey = path + "|" + File.GetLastWriteTimeUtc(path).Ticks + "|" + File.GetLastWriteTimeUtc(PublicKeyFile).Ticks;
+            byte[] message;
+            if (encryptedMessages.TryGetValue(sentKey, out message))
+            {
+                return message;
             }
 
             PgpPublicKey key;
@@ -277,7 +287,8 @@ namespace FlowRemoteServer
                     literal.Write(data, 0, data.Length);
                 }
             }
-            return buffer.ToArray();
+            encryptedMessages[sentKey] = buffer.ToArray();
+            return encryptedMessages[sentKey];
         }
 
         static string Hash(byte[] content)
