@@ -74,6 +74,10 @@ namespace FlowRemoteClient
 
         protected override void OnStop()
         {
+            if (_workTimer != null)
+            {
+                _workTimer.Dispose();
+            }
             _log.Info("Service stopped");
         }
 
@@ -123,11 +127,11 @@ namespace FlowRemoteClient
                 {
                     _log.Debug("Endpoint URL not defined, using default");
                     // With no URL configured, the version 2 address is probed first and the
-                    // version 1 address is used only when the probe answers "1" or fails.
+                    // version 1 address is used unless the probe answers "2".
                     endpointUrl1 = "https://" + serverName + "/more/services/RemoteClient";
                     endpointUrl2 = "https://" + serverName + "/ComposeServices/FlowRemoteService.svc";
                     serviceVersion = detector.GetServiceVersion(endpointUrl2);
-                    endPointUrl = serviceVersion == "1" ? endpointUrl1 : endpointUrl2;
+                    endPointUrl = serviceVersion == "2" ? endpointUrl2 : endpointUrl1;
                 }
                 else
                 {
@@ -202,9 +206,9 @@ namespace FlowRemoteClient
             }
             catch (Exception e)
             {
-                // A failure here leaves _client null, so OnStart will then throw when it reads
-                // _client.Registered.
-                _log.Error("Client initialization error", e);
+                // A failure here is logged with its cause, which then stops OnStart.
+                _log.Error(e, "Client initialization error");
+                throw;
             }
         }
 

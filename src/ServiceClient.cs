@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Net.Security;
 using System.Security;
 using System.ServiceModel;
@@ -149,7 +150,7 @@ namespace FlowRemoteClient
             }
             catch (System.Exception e)
             {
-                log.Error("", e);
+                log.Error(e, "");
             }
 
             LogDebugMessage("GetFileDownloadUrl()", "End");
@@ -162,8 +163,8 @@ namespace FlowRemoteClient
 
             StringBuilder request = new StringBuilder();
             request.Append("<reportError xmlns=\"http://www.vendor.example/remoteclient/\">");
-            request.Append("<authUserName>" + authUserName + "</authUserName>");
-            request.Append("<authPassword>" + authPassword + "</authPassword>");
+            request.Append("<authUserName>" + SecurityElement.Escape(authUserName) + "</authUserName>");
+            request.Append("<authPassword>" + SecurityElement.Escape(authPassword) + "</authPassword>");
             request.Append("<clientId>" + this.ClientId + "</clientId>");
             request.Append("<wizardId>" + wizardId + "</wizardId>");
             request.Append("<resultsetId>" + resultsetId + "</resultsetId>");
@@ -282,6 +283,10 @@ namespace FlowRemoteClient
             LogDebugMessage("fetch()", "Start");
             log.Info("Fetching resultsets...");
 
+            if (this.fileDownloadEndpointUrl == null)
+            {
+                this.fileDownloadEndpointUrl = this.GetFileDownloadUrl();
+            }
             if (this.pgpKeyPair == null)
             {
                 this.LoadKeys();
@@ -299,10 +304,10 @@ namespace FlowRemoteClient
             StringBuilder request = new StringBuilder();
             request.Append("<getResultsets xmlns=\"http://www.vendor.example/remoteclient/\">");
             request.Append("<authUserName>");
-            request.Append(this.authUserName);
+            request.Append(SecurityElement.Escape(this.authUserName));
             request.Append("</authUserName>");
             request.Append("<authPassword>");
-            request.Append(this.authPassword);
+            request.Append(SecurityElement.Escape(this.authPassword));
             request.Append("</authPassword>");
             request.Append("<clientId>");
             request.Append(this.ClientId);
@@ -368,11 +373,13 @@ namespace FlowRemoteClient
 
                         Stream responseStream = httpWebResponse.GetResponseStream();
                         String contentFileName = Path.GetTempFileName();
+                        using (httpWebResponse)
                         using (Stream file = File.OpenWrite(contentFileName))
                         {
                             responseStream.CopyTo(file);
                         }
-                        content = File.OpenRead(contentFileName);
+                        // The temporary file is deleted when the content is closed after storing
+                        content = new FileStream(contentFileName, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
                     }
 
                     if (fileName != null)
@@ -405,6 +412,7 @@ namespace FlowRemoteClient
                     {
                         LogDebugMessage("fetch()", "No file, skipping element");
                     }
+                    content.Dispose();
                 }
 
                 bool hashCheck = pgpPrivateKey == null; // No hash check if encrypted content 
@@ -727,8 +735,8 @@ namespace FlowRemoteClient
 
             StringBuilder request = new StringBuilder();
             request.Append("<commit xmlns=\"http://www.vendor.example/remoteclient/\">");
-            request.Append("<authUserName>" + authUserName + "</authUserName>");
-            request.Append("<authPassword>" + authPassword + "</authPassword>");
+            request.Append("<authUserName>" + SecurityElement.Escape(authUserName) + "</authUserName>");
+            request.Append("<authPassword>" + SecurityElement.Escape(authPassword) + "</authPassword>");
             request.Append("<clientId>" + clientId + "</clientId>");
             request.Append("<resultsetKeys>" + resultsetKeys + "</resultsetKeys>");
             request.Append("</commit>");
@@ -826,7 +834,8 @@ namespace FlowRemoteClient
         {
             if (this.Debug)
             {
-                log.Debug("[" + location + "] " + message);
+                // The authentication password is masked where a request, a response or a download URL carries it
+                log.Debug("[" + location + "] " + Regex.Replace(message, "(<(?:\\w+:)?authPassword>)[^<]*|(authPassword=)[^&]*", "$1$2********"));
             }
         }
     }

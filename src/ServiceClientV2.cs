@@ -61,7 +61,7 @@ namespace FlowRemoteClient
             }
             catch (Exception e)
             {
-                log.Error("", e);
+                log.Error(e, "");
                 return null;
             }
         }
@@ -99,7 +99,7 @@ namespace FlowRemoteClient
             }
             catch (Exception e)
             {
-                log.Error("ERROR: Registration refused. Endpoint URL: " + endpointUrl, e);
+                log.Error(e, "ERROR: Registration refused. Endpoint URL: " + endpointUrl);
             }
 
             LogDebugMessage("register()", "End");
@@ -110,6 +110,11 @@ namespace FlowRemoteClient
         {
             LogDebugMessage("fetch()", "Start");
             log.Info("Fetching resultsets...");
+
+            if (this.fileDownloadEndpointUrl == null)
+            {
+                this.fileDownloadEndpointUrl = this.GetFileDownloadUrl();
+            }
 
             PgpPrivateKey pgpPrivateKey = null;
             if (this.pgpKeyPair != null)

@@ -38,9 +38,12 @@ namespace FlowRemoteClient
 
             try
             {
-                WebResponse response = request.GetResponse();
-                var reader = new StreamReader(response.GetResponseStream());
-                string responseString = reader.ReadToEnd();
+                string responseString;
+                using (WebResponse response = request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    responseString = reader.ReadToEnd();
+                }
 
                 var doc = new XmlDocument();
                 doc.XmlResolver = null;

@@ -30,7 +30,7 @@ namespace FlowRemoteClient
             var request = (HttpWebRequest) WebRequest.Create(endpointUrl);
             // SOAPAction must be quoted; the caller passes the bare action URI.
             request.Headers.Add("SOAPAction", "\"" + action + "\"");
-            request.ContentType = "text/xml;charset=\"utf-8\"";
+            request.ContentType = "application/soap+xml;charset=\"utf-8\";action=\"" + action + "\"";
             request.Accept = "text/xml";
             request.Method = "POST";
 
@@ -45,10 +45,12 @@ namespace FlowRemoteClient
             // Only the response phase is guarded; request-stream errors still throw to the caller.
             try
             {
-                WebResponse response = request.GetResponse();
-                var reader = new StreamReader(response.GetResponseStream());
-                string responseString = reader.ReadToEnd();
-                return responseString;
+                using (WebResponse response = request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    string responseString = reader.ReadToEnd();
+                    return responseString;
+                }
             }
             catch (Exception e)
             {

@@ -73,7 +73,7 @@ namespace FlowRemoteClient.Tests
             Drop = Path.Combine(Folder, "drop");
             Directory.CreateDirectory(Data);
             File.WriteAllLines(Path.Combine(Data, "client.properties"), new[] { "clientId=7", "clientCode=CODE7", "authUserName=user7",
-                "authPassword=secret7", "refreshInterval=3600", "defaultDirectory=" + Drop });
+                "authPassword=secret7&<", "refreshInterval=3600", "defaultDirectory=" + Drop });
 
             int port = FreePort();
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FlowRemoteServer.exe") + "\" " + port + " \"" + Data + "\"");

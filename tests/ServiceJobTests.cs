@@ -26,6 +26,8 @@ namespace FlowRemoteClient.Tests
                 string marker = Path.Combine(harness.Folder, "command-ran");
                 harness["ExternalCommandAfterFetch"] = "touch " + marker;
 
+                int temporaryFiles = Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Length;
+
                 TestService service = new TestService();
                 service.RunOnStart();
                 Harness.WaitForLog("Fetch() finished");
@@ -34,6 +36,8 @@ namespace FlowRemoteClient.Tests
                 Assert.Contains(Harness.Log, line => line.Contains("licenseKey:                ********"));
                 Assert.Contains(Harness.Log, line => line.Contains("clientCode:                ********"));
                 Assert.Contains("Service version 1 detected", Harness.Log);
+                Assert.DoesNotContain(Harness.Log, line => line.Contains("secret7"));
+                Assert.Equal(temporaryFiles, Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Length);
                 Assert.Equal("inline", File.ReadAllText(Path.Combine(harness.Drop, "small.txt")));
                 Assert.Equal(large, File.ReadAllBytes(Path.Combine(harness.Drop, "large.bin")));
                 Assert.False(File.Exists(Path.Combine(harness.Folder, "evil.txt")));

@@ -94,6 +94,12 @@ namespace FlowRemoteServer
             request.XmlResolver = null;
             request.Load(context.Request.InputStream);
             string envelopeNamespace = request.DocumentElement.NamespaceURI;
+            // SOAP 1.1 travels as text/xml, SOAP 1.2 as application/soap+xml; a mismatch is refused.
+            if (!context.Request.ContentType.StartsWith(envelopeNamespace == Soap11Namespace ? "text/xml" : "application/soap+xml"))
+            {
+                context.Response.StatusCode = 415;
+                return;
+            }
             XmlElement operation = request.DocumentElement.ChildNodes.OfType<XmlElement>().First(e => e.LocalName == "Body")
                 .ChildNodes.OfType<XmlElement>().First();
             Console.WriteLine((path == V1Path ? "v1 " : "v2 ") + operation.LocalName);
