@@ -159,11 +159,11 @@ namespace FlowRemoteClient
                     _client.SetPgpKeyPair(pgpKeyPair);
                     _log.Debug("client.PgpKeyPair set");
                     // Ensure Registered is not reset if we don't generate a new pgp key pair
-                    _client.Registered = registered == "true" ? true : false;
+                    _client.Registered = registered == "true";
                 }
                 else
                 {
-                    _client.Registered = registered == "true" ? true : false;
+                    _client.Registered = registered == "true";
                 }
                 _log.Debug("client.Registered set to " + _client.Registered);
 
@@ -181,7 +181,7 @@ namespace FlowRemoteClient
                     _client.ClientCode = licenseKey;
                 }
 
-                _client.Debug = debug == "true" ? true : false;
+                _client.Debug = debug == "true";
                 _log.Debug("client.Debug set to " + _client.Debug);
 
                 if (rootDirectory != null)
