@@ -439,7 +439,7 @@ namespace FlowRemoteClient
                 externalCommand.StartInfo.UseShellExecute = false;
                 externalCommand.StartInfo.RedirectStandardOutput = true;
                 externalCommand.Start();
-                string output = externalCommand.StandardOutput.ReadToEnd();
+                externalCommand.StandardOutput.ReadToEnd();
                 externalCommand.WaitForExit();
             }
         }
@@ -587,10 +587,8 @@ namespace FlowRemoteClient
         {
             Dictionary<string, List<ResultsetFile>> failedFiles = new Dictionary<string, List<ResultsetFile>>();
 
-            foreach (ResultsetFile fileEntry in files)
+            foreach (ResultsetFile file in files)
             {
-                ResultsetFile file = fileEntry;
-
                 int wizardId = file.WizardId;
                 int resultsetId = file.ResultsetId;
                 int exportconfigId = file.ExportconfigId;
@@ -677,10 +675,8 @@ namespace FlowRemoteClient
             
             // Build list of resultset keys to commit
             Dictionary<string, string> commitfiles = new Dictionary<string, string>();
-            foreach (ResultsetFile fileEntry in files)
+            foreach (ResultsetFile file in files)
             {
-                ResultsetFile file = fileEntry;
-
                 int wizardId = file.WizardId;
                 int resultsetId = file.ResultsetId;
                 int exportconfigId = file.ExportconfigId;
@@ -689,13 +685,8 @@ namespace FlowRemoteClient
                 {
                     if (!commitfiles.ContainsKey(resultsetKey))
                     {
-                        bool doCommit = true;
-
-                        if (doCommit)
-                        {
-                            commitfiles.Add(resultsetKey, "");
-                            this.log.Info("Committing resultsetKey: " + resultsetKey + " (not found in failedFiles)");
-                        }
+                        commitfiles.Add(resultsetKey, "");
+                        this.log.Info("Committing resultsetKey: " + resultsetKey + " (not found in failedFiles)");
                     }
                 }
                 else
@@ -747,7 +738,7 @@ namespace FlowRemoteClient
             try
             {
                 WSClient ws = new WSClient();
-                string response = ws.DoSoapPost(this.endpointUrl, "Commit", request.ToString());
+                ws.DoSoapPost(this.endpointUrl, "Commit", request.ToString());
 
             }
             catch (IOException ex)

@@ -48,8 +48,7 @@ namespace FlowRemoteClient
                 using (WebResponse response = request.GetResponse())
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
-                    string responseString = reader.ReadToEnd();
-                    return responseString;
+                    return reader.ReadToEnd();
                 }
             }
             catch (Exception e)
