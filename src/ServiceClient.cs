@@ -758,18 +758,18 @@ namespace FlowRemoteClient
                 char c1 = chenum.Current;
                 if (chenum.MoveNext())
                 {
-                    byte b = (byte)0;
+                    byte b = 0;
                     if ((c1 >= '0') && (c1 <= '9'))
                     {
-                        b += (byte)(((int)c1 - (int)'0') * 16);
+                        b += (byte)((c1 - '0') * 16);
                     }
                     else if ((c1 >= 'a') && (c1 <= 'f'))
                     {
-                        b += (byte)(((int)c1 - (int)'a' + 10) * 16);
+                        b += (byte)((c1 - 'a' + 10) * 16);
                     }
                     else if ((c1 >= 'A') && (c1 <= 'F'))
                     {
-                        b += (byte)(((int)c1 - (int)'A' + 10) * 16);
+                        b += (byte)((c1 - 'A' + 10) * 16);
                     }
                     else
                     {
@@ -780,15 +780,15 @@ namespace FlowRemoteClient
 
                     if ((c2 >= '0') && (c2 <= '9'))
                     {
-                        b += (byte)(((int)c2 - (int)'0'));
+                        b += (byte)(c2 - '0');
                     }
                     else if ((c2 >= 'a') && (c2 <= 'f'))
                     {
-                        b += (byte)(((int)c2 - (int)'a' + 10));
+                        b += (byte)(c2 - 'a' + 10);
                     }
                     else if ((c2 >= 'A') && (c2 <= 'F'))
                     {
-                        b += (byte)(((int)c2 - (int)'A' + 10));
+                        b += (byte)(c2 - 'A' + 10);
                     }
                     else
                     {
